@@ -27,9 +27,8 @@ namespace QooxdooLayoutService
 
         public static void Log(string log)
         {
-            // The "hh" pattern is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 UTC
-            // both print as 01.
-            Console.Out.WriteLine(DateTime.UtcNow.ToString(@"yyyy.MM.dd hh:mm:ss") + ": " + log);
+            // The "HH" pattern is the 24-hour clock, so 13:00 UTC prints as 13.
+            Console.Out.WriteLine(DateTime.UtcNow.ToString(@"yyyy.MM.dd HH:mm:ss") + ": " + log);
         }
 
         public static void LogError(string log)
