@@ -60,7 +60,7 @@ namespace QooxdooLayoutService
             public BaseResponse GetMainPage()
             {
                 var dct = new Dictionary<string, Object>();
-                dct.Add("GET /init", "Just responses. Autogenerates local file if configured.");
+                dct.Add("GET /initservice", "Just responses. Autogenerates local file if configured.");
                 dct.Add("GET /layouts", "Layout list.");
                 dct.Add("GET /layouts/{name}", "If 'delete={true}' then tries to remove layout. If 'savecontent={jsonstringcontent}' then tries to write the file. Else loads content."); 
 
@@ -199,10 +199,7 @@ namespace QooxdooLayoutService
                 ServiceMetadataBehavior smb = new ServiceMetadataBehavior();
                 smb.HttpGetEnabled = true;
                 host.Description.Behaviors.Add(smb);
-
-                host.AddServiceEndpoint(typeof(IMetadataExchange),
-                  MetadataExchangeBindings.CreateMexHttpBinding(),
-                  "mex");
+                host.Description.Behaviors.Add((IServiceBehavior)Attribute.GetCustomAttribute(typeof(FileService), typeof(JavascriptCallbackBehaviorAttribute)));
 
                 // Explicitly add a WebHttpEndpoint (see: http://msdn.microsoft.com/en-us/library/bb412174.aspx)
                 WebHttpBinding websBinding = new WebHttpBinding();
