@@ -52,7 +52,7 @@ namespace System.ServiceModel.Web
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
             string callback = correlationState as string;
-            if (string.IsNullOrEmpty(callback) || reply == null || reply.IsEmpty)
+            if (string.IsNullOrEmpty(callback))
             {
                 return;
             }
