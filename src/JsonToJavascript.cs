@@ -195,7 +195,7 @@ namespace QooxdooLayoutService
             if (!dct.ContainsKey(OBJROOT))
             {
                 colErrors.Add("parseJson( " + strName + " ) - 'objcontainer' is undefined");
-                return strResult;
+                return "{}";
             }
 
             string strFunExtra = "";
@@ -336,6 +336,10 @@ namespace QooxdooLayoutService
                         else if (typValue == typeof(double))
                         {
                             sbContent.Append(((double)oValue).ToString(JsonToJavascript.nfiFormatter).ToLower());
+                        }
+                        else if (typValue == typeof(List<Object>))
+                        {
+                            sbContent.Append(JsonConvert.SerializeObject(oValue));
                         }
                         else
                         {

@@ -12,7 +12,7 @@ namespace QooxdooLayoutService.Tests
             string layout = @"{ 'objname': 'main', 'objcontainer': {
                 'objclass': 'qx.ui.container.Composite',
                 'objlayout': { 'objclass': 'qx.ui.layout.HBox' },
-                'caption': ""it's"", 'hint': 'tnf:Hint', 'enabled': false, 'opacity': 0.5,
+                'caption': ""it's"", 'hint': 'tnf:Hint', 'enabled': false, 'opacity': 0.5, 'padding': [ 5, 10 ],
                 'objitems': [
                     { 'objitem': { 'objclass': 'qx.ui.container.Composite', 'objid': 'inner', 'objitems': [] } },
                     { 'objitem': { 'objclass': 'qx.ui.basic.Label', 'value': 'x', 'objoptions': { 'flex': 1, 'edge': 'north' } } },
@@ -23,7 +23,7 @@ namespace QooxdooLayoutService.Tests
 
             Assert.Contains("main: function(oRootSubstitute)", js);
             Assert.Contains("var o0Composite = oRootSubstitute ? oRootSubstitute : new qx.ui.container.Composite();", js);
-            Assert.Contains("o0Composite.set({ layout: new qx.ui.layout.HBox().set({  }), caption: 'it\\'s', hint: app.tr('tnf:Hint'), enabled: false, opacity: 0.5 });", js);
+            Assert.Contains("o0Composite.set({ layout: new qx.ui.layout.HBox().set({  }), caption: 'it\\'s', hint: app.tr('tnf:Hint'), enabled: false, opacity: 0.5, padding: [5,10] });", js);
             Assert.Contains("var o1Composite = new qx.ui.container.Composite().set({  });", js);
             Assert.Contains("o1Composite.objid = 'inner';", js);
             Assert.Contains("o0Composite.add( o1Composite );", js);
@@ -50,6 +50,7 @@ namespace QooxdooLayoutService.Tests
             Assert.Contains("- parseJson( noname ) - 'objname' is undefined", js);
             Assert.Contains("- parseJson( wrongname ) - 'objname' is 'other', should be 'wrongname'", js);
             Assert.Contains("- parseJson( noroot ) - 'objcontainer' is undefined", js);
+            Assert.Contains("noroot: {}", js);
             Assert.Contains("- parseJson( twice ) - multiple object ID used: 'x'", js);
             Assert.Contains("/* broken */    /* ERROR: ", js);
             Assert.DoesNotContain("broken:", js);
