@@ -244,7 +244,7 @@ namespace QooxdooLayoutService
                 if (dct == null || !dct.ContainsKey(OBJCLASS))
                 {
                     // error. one should always have a class defined
-                    return "";
+                    throw new InvalidOperationException("'" + OBJCLASS + "' is undefined");
                 }
 
                 cls = (string)dct[OBJCLASS];
@@ -258,7 +258,7 @@ namespace QooxdooLayoutService
             }
             catch (Exception)
             {
-                return "";
+                throw new InvalidOperationException("'" + OBJCLASS + "' is undefined or not a string");
             }
 
             // indentation
