@@ -319,14 +319,13 @@ namespace QooxdooLayoutService
                         if (typValue == typeof(string))
                         {
                             string strValue = (string)oValue;
-                            strValue = strValue.Replace("'", "\\'");
                             if (strValue.IndexOf("tnf:") == 0)
                             {
-                                sbContent.Append("app.tr('" + strValue + "')");
+                                sbContent.Append("app.tr(" + JsonConvert.ToString(strValue, '\'') + ")");
                             }
                             else
                             {
-                                sbContent.Append("'" + strValue + "'");
+                                sbContent.Append(JsonConvert.ToString(strValue, '\''));
                             }
                         }
                         else if (typValue == typeof(Boolean))
@@ -368,7 +367,7 @@ namespace QooxdooLayoutService
             if (bCreateVar && dct.ContainsKey(OBJID))
             {
                 string strObjId = (string)dct[OBJID];
-                sbContent.Append(strTabs + objcurrent + ".objid = '" + strObjId + "';\n");
+                sbContent.Append(strTabs + objcurrent + ".objid = " + JsonConvert.ToString(strObjId, '\'') + ";\n");
 
                 if (dctObjIds.ContainsKey(strObjId))
                 {
@@ -431,7 +430,7 @@ namespace QooxdooLayoutService
                                 addy.strOptions += keyop + ": ";
                                 if (dctOptions[keyop].GetType() == typeof(string))
                                 {
-                                    addy.strOptions += "'" + (string)dctOptions[keyop] + "'";
+                                    addy.strOptions += JsonConvert.ToString((string)dctOptions[keyop], '\'');
                                 }
                                 else
                                 {
