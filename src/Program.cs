@@ -85,9 +85,9 @@ namespace QooxdooLayoutService
 
             // The configuration is located next to the executable, not in the current working
             // directory, so launching from another folder still finds it.
-            string strConfigurationDir = getExecutingAssemblyDirectory() + PATH_CONFIG;
-            Log("Loading configuration '" + strConfigurationDir + "'...");
-            IContext conf = LoadConfiguration(strConfigurationDir);
+            string strConfigurationPath = getExecutingAssemblyDirectory() + PATH_CONFIG;
+            Log("Loading configuration '" + strConfigurationPath + "'...");
+            IContext conf = LoadConfiguration(strConfigurationPath);
             if (conf != null)
             {
                 bool bIsConfigurationOk = true;
