@@ -259,13 +259,13 @@ namespace QooxdooLayoutService
 
             try
             {
-                var files = Directory.EnumerateFiles(Program.GLOBAL_CONTEXT.DirJsons, "*" + ".json", SearchOption.TopDirectoryOnly);
+                var files = Directory.EnumerateFiles(Program.GLOBAL_CONTEXT.DirJsons, "*.json", SearchOption.TopDirectoryOnly);
                 foreach (string sFilePath in files)
                 {
                     FileInfo fi = new FileInfo(sFilePath);
                     int iLastIndex = sFilePath.LastIndexOfAny("/\\".ToCharArray());
                     int iStart = iLastIndex < 0 ? 0 : iLastIndex + 1;
-                    out_dctNameReadonly.Add(sFilePath.Substring(iStart, sFilePath.Length - iStart - "*.json".Length + 1), fi.IsReadOnly);
+                    out_dctNameReadonly.Add(sFilePath.Substring(iStart, sFilePath.Length - iStart - ".json".Length), fi.IsReadOnly);
                 }
             }
             catch (Exception ex)
@@ -381,33 +381,33 @@ namespace QooxdooLayoutService
 
                 out_strPath = Program.GLOBAL_CONTEXT.DirQxFile + parts[parts.Length - 1] + ".js";
 
-                Dictionary<string, string> colNames = new Dictionary<string, string>();
+                Dictionary<string, string> dctNameContent = new Dictionary<string, string>();
                 string content = "";
                 string status = "?";
-                Dictionary<string, bool> colTemp = null;
+                Dictionary<string, bool> dctNameReadonly = null;
 
-                bSuccess = GetFiles(out status, out colTemp);
+                bSuccess = GetFiles(out status, out dctNameReadonly);
                 if (!bSuccess)
                 {
                     out_strStatus = "Get file list: " + status;
                 }
                 else
                 {
-                    foreach (var temp in colTemp.Keys)
+                    foreach (var name in dctNameReadonly.Keys)
                     {
-                        colNames[temp] = null;
+                        dctNameContent[name] = null;
                     }
 
-                    out_iFiles = colTemp.Count;
+                    out_iFiles = dctNameReadonly.Count;
                     
-                    foreach (string name in colTemp.Keys)
+                    foreach (string name in dctNameReadonly.Keys)
                     {
                         string content_result = null;
                         if (!(bSuccess = FileContentRead(out status, out content_result, name)))
                         {
                             break;
                         }
-                        colNames[name] = content_result;
+                        dctNameContent[name] = content_result;
                     }
 
                     if (!bSuccess)
@@ -416,7 +416,7 @@ namespace QooxdooLayoutService
                     }
                     else
                     {
-                        content = JsonToJavascript.BakeQooxdooClass(Program.GLOBAL_CONTEXT.ClassQxFile, colNames);
+                        content = JsonToJavascript.BakeQooxdooClass(Program.GLOBAL_CONTEXT.ClassQxFile, dctNameContent);
 
                         try
                         {
