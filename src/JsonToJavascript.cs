@@ -120,7 +120,7 @@ namespace QooxdooLayoutService
             sbContent.Append("  extend: qx.core.Object,\n");
             sbContent.Append("  statics:");
             sbContent.Append("\n  {\n");
-            // smpl dummy attribute, so skip comma handling
+            // simple dummy attribute, so skip comma handling
             sbContent.Append("    dummy: 'dummy'");
 
             if (dctJsonNameContent != null && dctJsonNameContent.Count > 0)
@@ -179,8 +179,7 @@ namespace QooxdooLayoutService
             string strResult = "";
             Dictionary<string, int> colObjIds = new Dictionary<string,int>();
 
-            string jsonin = strContent;
-            var deserializedObject = JsonConvert.DeserializeObject<Object>(jsonin, new JsonSerializerSettings { Converters = new List<JsonConverter> { new LayoutJsonConverter() } });
+            var deserializedObject = JsonConvert.DeserializeObject<Object>(strContent, new JsonSerializerSettings { Converters = new List<JsonConverter> { new LayoutJsonConverter() } });
             var dct = (Dictionary<string, object>)deserializedObject;
 
             if (!dct.ContainsKey(OBJNAME))
@@ -198,19 +197,17 @@ namespace QooxdooLayoutService
                 return "{}";
             }
 
-            string strFunExtra = "";
-
-            strResult += strFunExtra + "function(oRootSubstitute)\n";
-            strResult += strFunExtra + "{\n";
+            strResult += "function(oRootSubstitute)\n";
+            strResult += "{\n";
 
             // 'replace' et other translations
-            strResult += strFunExtra + "  var app = qx.core.Init.getApplication();\n";
+            strResult += "  var app = qx.core.Init.getApplication();\n";
 
             StringBuilder sbBlock = new StringBuilder();
-            parseJsonObject(sbBlock, colObjIds, dct[OBJROOT], strFunExtra + "  ", 0, true, true);
+            parseJsonObject(sbBlock, colObjIds, dct[OBJROOT], "  ", 0, true, true);
             strResult += sbBlock.ToString();
 
-            strResult += strFunExtra + "}\n";
+            strResult += "}\n";
 
             foreach(var key in colObjIds.Keys)
             {
@@ -307,9 +304,9 @@ namespace QooxdooLayoutService
                     sbContent.Append(key + ": ");
 
                     var oValue = dct[key];
-                    Type typValue = oValue != null ? dct[key].GetType() : null;
+                    Type typValue = oValue != null ? oValue.GetType() : null;
 
-                    if (typValue != null && typValue == typeof(Dictionary<string,object>))
+                    if (typValue == typeof(Dictionary<string,object>))
                     {
                         // substitute, inline javascript created
                         parseJsonObject(sbContent, dctObjIds, oValue, "", iVar, false, false);
